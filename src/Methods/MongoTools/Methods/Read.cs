@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UsefullStuff.Common.Methods.MongoTools.Constants;
+using MongoDBUpcasting = UsefullStuff.Common.Methods;
 
 
 namespace UsefullStuff.Common.Methods.MongoTools.Methods
@@ -165,7 +166,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
 
                     ArrayFilterDefinition<T> dd_filter = new BsonDocument().AddRange(filter);
-                    var _render = dd_filter.Render(collection.DocumentSerializer, new BsonSerializerRegistry());
+                    var _render = dd_filter.Render(collection.DocumentSerializer, new BsonSerializerRegistry(), MongoDB.Driver.Linq.LinqProvider.V3);
                     // Rewrites NumberLong(5) as a plain 5 in the rendered filter, so a long stored
                     // as a 32-bit int still matches, e.g. {"n": NumberLong(5)} becomes {"n": 5}.
                     var _render_repl_str = System.Text.RegularExpressions.Regex.Replace(_render.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");

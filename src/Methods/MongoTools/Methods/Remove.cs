@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UsefullStuff.Common.Methods.MongoTools.Constants;
+using MongoDBUpcasting = UsefullStuff.Common.Methods;
 
 
 namespace UsefullStuff.Common.Methods.MongoTools.Methods
@@ -64,7 +65,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
 
                 ArrayFilterDefinition<T> dd_filter = new BsonDocument().AddRange(filter);
-                var _render = dd_filter.Render(collection.DocumentSerializer, new BsonSerializerRegistry());
+                var _render = dd_filter.Render(collection.DocumentSerializer, new BsonSerializerRegistry(), MongoDB.Driver.Linq.LinqProvider.V3);
                 // Same NumberLong rewrite as in AllFiltered, so the match check below sees plain
                 // numbers.
                 var _render_repl_str = System.Text.RegularExpressions.Regex.Replace(_render.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");

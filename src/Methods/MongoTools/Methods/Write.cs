@@ -262,7 +262,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 var filterCommon = new MongoDB.Bson.BsonDocument().AddRange(filtersAndVals);
 
                 ArrayFilterDefinition<T> arrFltr = filterCommon;
-                var rndr = arrFltr.Render(collection.DocumentSerializer, new BsonSerializerRegistry());
+                var rndr = arrFltr.Render(collection.DocumentSerializer, new BsonSerializerRegistry(), MongoDB.Driver.Linq.LinqProvider.V3);
                 // The rendered shell text writes 64-bit numbers as NumberLong(5); the regex turns
                 // that into 5 so the text parses back as plain numbers.
                 string toSrch = Regex.Replace(rndr.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");
@@ -406,7 +406,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 if (filtersAndVals.Count > 0)
                 {
                     ArrayFilterDefinition<T> arrFltr = (MongoDB.Driver.ArrayFilterDefinition<T>)new MongoDB.Bson.BsonDocument().AddRange(filtersAndVals);
-                    updDoc = arrFltr.Render(collection.DocumentSerializer, new BsonSerializerRegistry());
+                    updDoc = arrFltr.Render(collection.DocumentSerializer, new BsonSerializerRegistry(), MongoDB.Driver.Linq.LinqProvider.V3);
                     string toSrch = Regex.Replace(updDoc.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");
                     var arr_srch = BsonDocument.Parse(toSrch);
 

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization.Attributes;
+using MongoDB.Driver;
+using UsefullStuff.Common.Methods.MongoTools;
+using UsefullStuff.Common.Methods.MongoTools.Methods;
+using Xunit;
+
+// Consts and ExternalServicesU<T> are process-wide, so the MongoDB tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UsefullStuff.Common.Tests
+{
+    [BsonIgnoreExtraElements]
+    public class Person
+    {
+        public string Name { get; set; }
+        public int? Age { get; set; }
+        public string City { get; set; }
+    }
+
+    public class MongoToolsTests
+    {
+        const string Coll = "people";
+        static readonly string DbName = "tests_" + Guid.NewGuid().ToString("N");
+        static readonly bool Configured = Init.MongoConst(
+            Environment.GetEnvironmentVariable("MONGO_CONNSTRING") ?? "mongodb://127.0.0.1:27017", Coll, DbName);
+
+        public MongoToolsTests()
+        {
+            Assert.True(Configured);
+            ExternalServicesU<Person>.DBInit();
+            Stored.DeleteMany(FilterDefinition<BsonDocument>.Empty);
+        }
+
+        static IMongoCollection<BsonDocument> Stored => ExternalServicesU<Person>.DB.GetCollection<BsonDocument>(Coll);
+
+        static Person P(string name, int? age, string city) => new Person { Name = name, Age = age, City = city };
+
+        static void Seed(params Person[] people) => ExternalServicesU<Person>.DB.GetCollection<Person>(Coll).InsertMany(people);
+
+        static List<string> Rows() => Stored.Find(FilterDefinition<BsonDocument>.Empty).ToList()
+            .Select(d => $"{d.GetValue("Name", BsonNull.Value)}/{d.GetValue("Age", BsonNull.Value)}/{d.GetValue("City", BsonNull.Value)}")
+            .OrderBy(x => x).ToList();
+
+        [Fact]
+        public void MongoConst_AndDBInit_CreateTheCollectionWithOneIndexPerField()
+        {
+            Assert.False(Init.MongoConst("", Coll, DbName));
+            Assert.NotNull(ExternalServicesU<Person>.DB);
+            var keys = ExternalServicesU<Person>.DB.GetCollection<Person>(Coll).Indexes.List().ToList()
+                .Select(i => i["key"].AsBsonDocument).Where(k => !k.Contains("_id")).ToList();
+            Assert.Equal(new[] { "Age", "City", "Name" }, keys.Select(k => k.Names.Single()).OrderBy(x => x));
+            Assert.All(keys, k => Assert.Equal(1, k[0].ToInt32()));
+        }
+
+        [Fact]
+        public void InSert_StoresAnElementOnce()
+        {
+            var write = new Write<Person>();
+            Assert.Null(write.InSert(P("Ann", 30, "Oslo"), DbName, Coll));
+            Assert.Null(write.InSert(P("Ann", 30, "Oslo"), DbName, Coll));
+            // The one-argument form compares the value-type fields only.
+            Assert.Null(write.InSert(P("Bob", 30, "Lima")));
+            Assert.Null(write.InSert(P("Bob", 40, "Lima")));
+            Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima" }, Rows());
+        }
+
+        [Fact]
+        public void BatchInserts_StoreEveryItem_AndAnEmptyBatchFails()
+        {
+            var write = new Write<Person>();
+            Assert.Null(write.ButchcInSert(new List<Person> { P("Ann", 30, "Oslo"), P("Bob", 40, "Lima") }));
+            Assert.Null(write.ButchInSert(new List<Person> { P("Cid", 50, "Paris") }));
+            Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima", "Cid/50/Paris" }, Rows());
+            Assert.NotNull(write.ButchInSert(new List<Person>()));
+        }
+
+        [Fact]
+        public void UpSert_UpdatesOnTheFirstField_ElseInserts()
+        {
+            Seed(P("Ann", 30, "Oslo"));
+            var write = new Write<Person>();
+            Assert.Null(write.UpSert(P("Ann", 30, "Rome")));
+            Assert.Null(write.UpSert(P("Bob", 40, "Lima")));
+            Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima" }, Rows());
+        }
+
+        [Fact]
+        public void Check_FindsTheFilledInFields_AndNullWhenNoneIsFilled()
+        {
+            Seed(P("Ann", 30, "Oslo"), P("Bob", 40, "Lima"));
+            Assert.Equal(new[] { "Bob" }, Read<Person>.Check(new Person { City = "Lima" }).Select(p => p.Name));
+            Assert.Null(Read<Person>.Check(new Person()));
+        }
+
+        [Fact]
+        public void FilterAndRemove_DeletesTheMatches_OrAnswersNull()
+        {
+            Seed(P("Ann", 30, "Oslo"), P("Bob", 40, "Oslo"), P("Cid", 50, "Lima"));
+            var result = Remove<Person>.FilterAndRemove(new Person { City = "Oslo" });
+            Assert.Equal("DeletedCount = 2", result.Message);
+            Assert.Equal("2", result.HelpLink);
+            Assert.Equal(new[] { "Cid/50/Lima" }, Rows());
+            Assert.Equal("DeletedCount = null", Remove<Person>.FilterAndRemove(new Person { City = "Rome" }).Message);
+            Assert.Single(Rows());
+        }
+    }
+}
