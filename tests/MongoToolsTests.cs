@@ -89,6 +89,29 @@ namespace UsefullStuff.Common.Tests
         }
 
         [Fact]
+        public void UpSert_Compare_KeepsStoredValuesForNullFields_OrInsertsTheUpdate()
+        {
+            Seed(P("Ann", 30, "Oslo"), P("Cid", 50, "Paris"));
+            var write = new Write<Person>();
+            var result = write.UpSert_Compare(new Person { Name = "Cid" }, new Person { Name = "Cid", Age = 55 });
+            Assert.StartsWith("MatchedCount = 1;", result.Message);
+            Assert.Equal("1", result.Source);
+            Assert.StartsWith("MatchedCount = 0;", write.UpSert_Compare(new Person { Name = "Eve" }, P("Eve", 20, "Rome")).Message);
+            Assert.Equal(new[] { "Ann/30/Oslo", "Cid/55/Paris", "Eve/20/Rome" }, Rows());
+        }
+
+        [Fact]
+        public void AllFiltered_MatchesEveryFilledInField_AndListsAllForAnEmptyFilter()
+        {
+            Seed(P("Ann", 30, "Oslo"), P("Cid", 50, "Paris"), P("Dan", 60, "Oslo"));
+            var dan = Read<Person>.AllFiltered(new Person { Name = "Dan" });
+            Assert.Equal("Dan", dan.Single()["Name"].AsString);
+            Assert.False(dan.Single().Contains("_id"));
+            Assert.Equal(2, Read<Person>.AllFiltered(new Person { City = "Oslo" }).Count);
+            Assert.Equal(3, Read<Person>.AllFiltered(new Person()).Count);
+        }
+
+        [Fact]
         public void Check_FindsTheFilledInFields_AndNullWhenNoneIsFilled()
         {
             Seed(P("Ann", 30, "Oslo"), P("Bob", 40, "Lima"));

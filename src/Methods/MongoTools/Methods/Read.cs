@@ -122,8 +122,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 var flds_clone = MongoDBUpcasting.MRTools.GetFields_MongoMod(element_filter);
                 var opt = new FindOptions();
 
-                // Starts at 1, so the first field from GetFields is never part of the filter.
-                for (int i = 1; i < flds.Count; i++)
+                for (int i = 0; i < flds.Count; i++)
                 {
                     int b = 0;
 
