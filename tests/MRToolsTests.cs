@@ -21,6 +21,11 @@ namespace UsefullStuff.Common.Tests
         public int Count = 3;
     }
 
+    public class Addr { public string Street { get; set; } public string Zip { get; set; } }
+    public class AddrDto { public string street { get; set; } public string zip { get; set; } }
+    public class Cust { public string Name { get; set; } public Addr Home { get; set; } }
+    public class CustDto { public string name { get; set; } public AddrDto home { get; set; } }
+
     public class MRToolsTests
     {
         [Fact]
@@ -42,6 +47,16 @@ namespace UsefullStuff.Common.Tests
             Assert.Equal(3, named.GetVal("Count"));
             Assert.Null(named.GetVal("name"));
             Assert.Equal(new List<string> { "Name" }, named.GetFields());
+        }
+    
+        [Fact]
+        public void Converter_CopiesPropertiesIgnoringCase_AndNestedClasses()
+        {
+            var dto = Converter<CustDto, Cust>.Convert(new CustDto { home = new AddrDto() },
+                new Cust { Name = "N", Home = new Addr { Street = "Main 1", Zip = "123" } });
+            Assert.Equal("N", dto.name);
+            Assert.Equal("Main 1", dto.home.street);
+            Assert.Equal("123", dto.home.zip);
         }
     }
 }

@@ -68,10 +68,7 @@ namespace UsefullStuff.Common.Methods
                             var val_s = MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source);
                             if (val_s != null && val_d != null)
                             {
-                                // Recursion through Converter<object, object> builds its static
-                                // tables from plain object, which has no properties, so the nested
-                                // call copies nothing and returns val_d unchanged.
-                                var res = Converter<object, object>.Convert(val_d, val_s);
+                                var res = typeof(Converter<,>).MakeGenericType(objDest.PropertyType, objSrc.PropertyType).GetMethod("Convert").Invoke(null, new[] { val_d, val_s });
                                 MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), res, (object)Destination);
                             }
                             else
@@ -108,7 +105,7 @@ namespace UsefullStuff.Common.Methods
                                 var val_s = MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source);
                                 if (val_s != null && val_d != null)
                                 {
-                                    var res = Converter<object, object>.Convert(val_d, val_s);
+                                    var res = typeof(Converter<,>).MakeGenericType(objDest.PropertyType, objSrc.PropertyType).GetMethod("Convert").Invoke(null, new[] { val_d, val_s });
                                     MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), res, (object)Destination);
                                 }
                                 else
