@@ -130,5 +130,18 @@ namespace UsefullStuff.Common.Tests
             Assert.Equal("DeletedCount = null", Remove<Person>.FilterAndRemove(new Person { City = "Rome" }).Message);
             Assert.Single(Rows());
         }
+
+        [Fact]
+        public void CompareAndRemove_DeletesTheDocumentsWithinDiffOfTheElement()
+        {
+            Seed(P("Ann", 30, "Oslo"), P("Ann", 31, "Oslo"), P("Ann", 31, "Rome"), P("Bob", 60, "Lima"));
+            var names = new List<string> { "Name", "Age", "City" };
+            var result = Remove<Person>.CompareAndRemove(names, 1, P("Ann", 31, "Oslo"));
+            Assert.Equal("DeletedCount = 3", result.Message);
+            Assert.Equal("3", result.HelpLink);
+            Assert.Equal(new[] { "Bob/60/Lima" }, Rows());
+            Assert.Equal("DeletedCount = null", Remove<Person>.CompareAndRemove(names, 0, P("Bob", 60, null)).Message);
+            Assert.Single(Rows());
+        }
     }
 }

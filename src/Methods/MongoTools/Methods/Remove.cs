@@ -144,7 +144,39 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 var result = new Exception();
 
+                foreach (var stored in all_to_cmp2)
+                {
+                    // Counts the compared names whose stored value differs from element_to_save's.
+                    int differs = 0;
+                    foreach (string fn in FieldsNames)
+                    {
+                        int idx = flds_clone.Select(x => x.ToLower()).ToList().IndexOf(fn.ToLower());
+                        BsonValue bv = null;
+                        stored.TryGetValue(idx != -1 ? flds_clone[idx] : fn, out bv);
+                        bool storedNull = bv == null || bv.IsBsonNull;
+                        object sv = null;
+                        if (!tosave.TryGetValue(fn, out sv))
+                        {
+                            if (!storedNull)
+                                differs++;
+                        }
+                        else if (storedNull || bv.CompareTo(BsonValue.Create(sv)) != 0)
+                            differs++;
+                    }
+                    if (differs <= diff)
+                        compareList.Add(stored);
+                }
 
+                if (compareList.Count > 0)
+                {
+                    var del_res = collection.DeleteMany(new BsonDocument("_id", new BsonDocument("$in", new BsonArray(compareList.Select(x => x["_id"])))));
+                    result = new Exception($"DeletedCount = {del_res.DeletedCount}");
+                    result.HelpLink = $"{del_res.DeletedCount}";
+                }
+                else
+                {
+                    result = new Exception($"DeletedCount = null");
+                }
 
                 return result;
             }
