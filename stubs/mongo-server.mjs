@@ -5,7 +5,3 @@ const port = Number(process.env.MONGO_PORT || 27017);
 const server = new CongoServer({ port, host: '127.0.0.1' });
 await server.start();
 console.log(`MongoDB stand-in listening on 127.0.0.1:${port}`);
-
-const stop = async () => { await server.stop(); process.exit(0); };
-process.on('SIGTERM', stop);
-process.on('SIGINT', stop);
