@@ -25,6 +25,7 @@ namespace UsefullStuff.Common.Tests
     public class AddrDto { public string street { get; set; } public string zip { get; set; } }
     public class Cust { public string Name { get; set; } public Addr Home { get; set; } }
     public class CustDto { public string name { get; set; } public AddrDto home { get; set; } }
+    public class ItemRow { public string N { get; set; } public int Count { get; set; } public string Other { get; set; } }
 
     public class MRToolsTests
     {
@@ -57,6 +58,8 @@ namespace UsefullStuff.Common.Tests
             Assert.Equal("N", dto.name);
             Assert.Equal("Main 1", dto.home.street);
             Assert.Equal("123", dto.home.zip);
+            // More names match through BsonElement than by property name: the matching names are still copied.
+            Assert.Equal(2, Converter<ItemRow, Item>.Convert(new ItemRow(), new Item { Name = "a", Count = 2 }).Count);
         }
     }
 }

@@ -21,6 +21,9 @@ namespace UsefullStuff.Common.Tests
         public string City { get; set; }
     }
 
+    [BsonIgnoreExtraElements]
+    public class Member { public string Name { get; set; } public bool Active { get; set; } }
+
     public class MongoToolsTests
     {
         const string Coll = "people";
@@ -65,7 +68,9 @@ namespace UsefullStuff.Common.Tests
             // The one-argument form compares the value-type fields only.
             Assert.Null(write.InSert(P("Bob", 30, "Lima")));
             Assert.Null(write.InSert(P("Bob", 40, "Lima")));
+            Assert.Null(write.InSert(P("Eve", 20, "Rome"), DbName + "_b", Coll));
             Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima" }, Rows());
+            Assert.Equal(1, ExternalServicesU<Person>.DB.Client.GetDatabase(DbName + "_b").GetCollection<Person>(Coll).CountDocuments(p => p.Name == "Eve"));
         }
 
         [Fact]
@@ -74,7 +79,10 @@ namespace UsefullStuff.Common.Tests
             var write = new Write<Person>();
             Assert.Null(write.ButchcInSert(new List<Person> { P("Ann", 30, "Oslo"), P("Bob", 40, "Lima") }));
             Assert.Null(write.ButchInSert(new List<Person> { P("Cid", 50, "Paris") }));
-            Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima", "Cid/50/Paris" }, Rows());
+            // Items already stored are left out, the others are stored.
+            Assert.Null(write.ButchcInSert(new List<Person> { P("Ann", 30, "Oslo"), P("Dan", 60, "Rome") }));
+            Assert.Null(write.ButchInSert(new List<Person> { P("Cid", 50, "Paris") }));
+            Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima", "Cid/50/Paris", "Dan/60/Rome" }, Rows());
             Assert.NotNull(write.ButchInSert(new List<Person>()));
         }
 
@@ -83,9 +91,9 @@ namespace UsefullStuff.Common.Tests
         {
             Seed(P("Ann", 30, "Oslo"));
             var write = new Write<Person>();
-            Assert.Null(write.UpSert(P("Ann", 30, "Rome")));
+            Assert.Null(write.UpSert(P("Ann", 31, "Rome")));
             Assert.Null(write.UpSert(P("Bob", 40, "Lima")));
-            Assert.Equal(new[] { "Ann/30/Oslo", "Bob/40/Lima" }, Rows());
+            Assert.Equal(new[] { "Ann/31/Rome", "Bob/40/Lima" }, Rows());
         }
 
         [Fact]
@@ -98,6 +106,8 @@ namespace UsefullStuff.Common.Tests
             Assert.Equal("1", result.Source);
             Assert.StartsWith("MatchedCount = 0;", write.UpSert_Compare(new Person { Name = "Eve" }, P("Eve", 20, "Rome")).Message);
             Assert.Equal(new[] { "Ann/30/Oslo", "Cid/55/Paris", "Eve/20/Rome" }, Rows());
+            // A filter field stored under another name (BsonElement) is filtered on by its own name.
+            Assert.StartsWith("MatchedCount = 0;", new Write<Item>().UpSert_Compare(new Item { Name = "a" }, new Item { Name = "a", Count = 1 }).Message);
         }
 
         [Fact]
@@ -116,6 +126,10 @@ namespace UsefullStuff.Common.Tests
         {
             Seed(P("Ann", 30, "Oslo"), P("Bob", 40, "Lima"));
             Assert.Equal(new[] { "Bob" }, Read<Person>.Check(new Person { City = "Lima" }).Select(p => p.Name));
+            Assert.Empty(Read<Person>.Check(new Person { Name = "Ann", City = "Lima" }));
+            // false counts as not filled in, like 0.
+            ExternalServicesU<Person>.DB.GetCollection<Member>(Coll).InsertOne(new Member { Name = "Cy", Active = true });
+            Assert.Single(Read<Member>.Check(new Member { Name = "Cy" }));
             Assert.Null(Read<Person>.Check(new Person()));
         }
 

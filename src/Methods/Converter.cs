@@ -47,8 +47,7 @@ namespace UsefullStuff.Common.Methods
                 SrcFlds.TryAdd(com_fld, new Dictionary<string, int> { { SourceFields.Where(x => x.ToLower() == com_fld).Select(x => x).FirstOrDefault(), SourceFields.IndexOf(SourceFields.Where(x => x.ToLower() == com_fld).Select(x => x).FirstOrDefault()) } });
                 DstFlds.TryAdd(com_fld, new Dictionary<string, int> { { DestinationFields.Where(x => x.ToLower() == com_fld).Select(x => x).FirstOrDefault(), DestinationFields.IndexOf(DestinationFields.Where(x => x.ToLower() == com_fld).Select(x => x).FirstOrDefault()) } });
             }
-            // Both branches do the same copy; the else branch only runs it when there are no more
-            // matching tags than matching names.
+            // Both branches do the same copy.
             if (DestinationFields.Count < SourceFields.Count)
             {
                 CommonFieldTags = SourceFldsTags.Except(SourceFldsTags.Except(DestFldsTags)).ToList();
@@ -88,8 +87,6 @@ namespace UsefullStuff.Common.Methods
             else
             {
                 CommonFieldTags = DestFldsTags.Except(DestFldsTags.Select(x => x.ToLower()).Except(SourceFldsTags).Select(x => x.ToLower())).ToList();
-                // When more tags match than names, no values are copied at all.
-                if (CommonFieldTags.Count <= CommonFields.Count)
                 {
                     for (int i = 0; i < CommonFields.Count; i++)
                     {

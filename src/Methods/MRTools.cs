@@ -35,6 +35,8 @@ namespace UsefullStuff.Common.Methods
                                 if (field == null)
                                     field = type.GetField(ValN.ToUpper());
                                 if (field == null)
+                                    field = type.GetField(item.Name);
+                                if (field == null)
                                 {
                                     // Tries successively longer prefixes of ValN and stops at the
                                     // first miss, so field is null again whenever this loop runs
@@ -47,8 +49,6 @@ namespace UsefullStuff.Common.Methods
                                     }
                                 }
 
-                                // A null field here throws, and the catch returns the exception
-                                // message as the value.
                                 return field.GetValue(class_ex);
                             }
 

@@ -22,8 +22,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
         /// </summary>
         public static List<T> Check(T element, string DBName = "", string CollectionName = "")
         {
-            // DBName gets a default here, but only CollectionName is used below; the database
-            // comes from ExternalServicesU<T>.DB.
+            // Empty names fall back to the defaults in Consts.
             if (string.IsNullOrEmpty(DBName))
             {
                 DBName = Consts.MongoDBName;
@@ -39,7 +38,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 ExternalServicesU<T>.DBInit();
 
-                var collection = ExternalServicesU<T>.DB.GetCollection<T>(CollectionName);
+                var collection = ExternalServicesU<T>.DB.Client.GetDatabase(DBName).GetCollection<T>(CollectionName);
                 Type t = element.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
                 List<string> flds = MongoDBUpcasting.MRTools.GetFields(element);
@@ -48,9 +47,9 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 {
                     var valNull = MongoDBUpcasting.MRTools.GetVal(field, element);
 
-                    // A field counts as unset when it is null or prints as "0", "false" or empty,
-                    // so a real zero or false can never be searched for.
-                    if (valNull == null || valNull.ToString() == "0" || valNull.ToString() == "false" || valNull.ToString() == string.Empty)
+                    // A field counts as unset when it is null or prints as "0", "false" (any case) or
+                    // empty, so a real zero or false can never be searched for.
+                    if (valNull == null || valNull.ToString() == "0" || valNull.ToString().ToLower() == "false" || valNull.ToString() == string.Empty)
                     {
                         flds.Remove(field);
                     }
@@ -61,15 +60,14 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     filter.Add(field, MongoDBUpcasting.MRTools.GetVal(field, element));
                 }
 
-                // First tries a match on only the first filled-in field. If no field is filled,
+                // Counts the matches of the first filled-in field first. If no field is filled,
                 // FirstOrDefault yields null and building the document throws, so Check returns
                 // null.
                 var dd_filter = new BsonDocument(MongoDBUpcasting.MRTools.GetFields(element).Where(x => flds.Contains(x)).FirstOrDefault(), BsonValue.Create(MongoDBUpcasting.MRTools.GetVal(MongoDBUpcasting.MRTools.GetFields(element).Where(x => flds.Contains(x)).FirstOrDefault(), element)));
-                // Only when the single-field match finds nothing is the full filter with all
-                // filled fields used below.
+                // The result always comes from the full filter with all filled fields.
                 if (collection.Find(dd_filter).CountDocuments() > 0)
                 {
-                    result = collection.Find(dd_filter).ToList();
+                    result = collection.Find(new BsonDocument(filter)).ToList();
                 }
                 else
                 {
@@ -115,7 +113,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 ExternalServicesU<T>.DBInit();
 
-                var collection = ExternalServicesU<T>.DB.GetCollection<T>(CollectionName);
+                var collection = ExternalServicesU<T>.DB.Client.GetDatabase(DBName).GetCollection<T>(CollectionName);
                 Type t = element_filter.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
                 List<string> flds = MongoDBUpcasting.MRTools.GetFields(element_filter);

@@ -28,7 +28,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
             try
             {
                 ExternalServicesU<T>.DBInit();
-                var collection = ExternalServicesU<T>.DB.GetCollection<T>(CollectionName);
+                var collection = ExternalServicesU<T>.DB.Client.GetDatabase(DBName).GetCollection<T>(CollectionName);
 
                 //get type from object
                 Type type = element.GetType();
@@ -69,8 +69,8 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
         }
 
         /// <summary>
-        /// The field names and values are read from the collection object, not from its items, so
-        /// the duplicate check does not test each item separately.
+        /// Each item is checked on all its fields as in InSert; the items not stored yet are
+        /// inserted together.
         /// </summary>
         public Exception ButchcInSert(IEnumerable<T> element, string DBName = "", string CollectionName = "")
         {
@@ -80,18 +80,20 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
             try
             {
                 ExternalServicesU<T>.DBInit();
-                var collection = ExternalServicesU<T>.DB.GetCollection<T>(CollectionName);
-
+                var collection = ExternalServicesU<T>.DB.Client.GetDatabase(DBName).GetCollection<T>(CollectionName);
+                List<T> unstored = new List<T>();
+                foreach (T item in element)
+                {
                 //get type from object
-                Type type = element.GetType();
+                Type type = item.GetType();
                 Dictionary<string, object> filtersAndVals = new Dictionary<string, object>();
-                List<string> fieldNames = MRTools.GetFields(element);
+                List<string> fieldNames = MRTools.GetFields(item);
                 foreach (var fld in fieldNames)
                 {
-                    filtersAndVals.Add(fld, MRTools.GetVal(fld, element));
+                    filtersAndVals.Add(fld, MRTools.GetVal(fld, item));
                 }
 
-                BsonDocument filter = new BsonDocument(MRTools.GetFields(element)[0], BsonValue.Create(MRTools.GetVal(MRTools.GetFields(element)[0], element)));
+                BsonDocument filter = new BsonDocument(MRTools.GetFields(item)[0], BsonValue.Create(MRTools.GetVal(MRTools.GetFields(item)[0], item)));
                 var found = collection.Find(filter).ToList();
 
                 filter = new BsonDocument(filtersAndVals);
@@ -99,8 +101,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                
             {
-                // When the filter matches any record, the whole batch is skipped; otherwise every
-                // item is inserted.
+                // An item that the filter matches is skipped; the others are inserted below.
                 var ctrlvar = collection.Find(filter);
                 var countdocts = ctrlvar.CountDocuments();
                 if (countdocts > 0)
@@ -109,11 +110,14 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 }
                 else
                 {
-                    // InsertMany fails on an empty batch, and the failure comes back as the
-                    // returned exception.
-                    collection.InsertMany(element);
+                    unstored.Add(item);
                 }
             }
+                }
+                // InsertMany fails on an empty batch, and the failure comes back as the returned
+                // exception; a batch whose items are all stored already inserts nothing.
+                if (unstored.Count > 0 || !element.Any())
+                    collection.InsertMany(unstored);
             return null;
             }
             catch (Exception ex)
@@ -170,8 +174,8 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
             }
         }
         /// <summary>
-        /// Same batch rule as ButchcInSert, using only the non-null value-type fields of the
-        /// collection object.
+        /// Same batch rule as ButchcInSert, using only the non-null value-type fields of each item,
+        /// as in InSert(element).
         /// </summary>
         public Exception ButchInSert(IEnumerable<T> element)
         {
@@ -179,18 +183,20 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
             {
                 ExternalServicesU<T>.DBInit();
                 var collection = ExternalServicesU<T>.DB.GetCollection<T>(Consts.MongoCollectionName);
-
+                List<T> unstored = new List<T>();
+                foreach (T item in element)
+                {
                 //get type from object
-                Type type = element.GetType();
+                Type type = item.GetType();
                 Dictionary<string, object> filtersAndVals = new Dictionary<string, object>();
-                List<string> fieldNames = MRTools.GetFields(element);
+                List<string> fieldNames = MRTools.GetFields(item);
                 foreach (var fld in fieldNames)
                 {
-                    object val = MRTools.GetVal(fld, element);
+                    object val = MRTools.GetVal(fld, item);
                     Type valType = null;
                     if (val != null) valType = val.GetType();
                     if (valType != null && !valType.IsClass)
-                        filtersAndVals.Add(fld, MRTools.GetVal(fld, element));
+                        filtersAndVals.Add(fld, MRTools.GetVal(fld, item));
                 }
                 var filter = new BsonDocument(filtersAndVals);
                 var found = collection.Find(filter).ToList();
@@ -204,9 +210,12 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     }
                     else
                     {
-                        collection.InsertMany(element);
+                        unstored.Add(item);
                     }
                 }
+                }
+                if (unstored.Count > 0 || !element.Any())
+                    collection.InsertMany(unstored);
                 return null;
             }
             catch (Exception ex)
@@ -238,23 +247,18 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 // The first field is always set in the update, even when its value is null.
                 var updateDefinition = Builders<T>.Update.Set(fieldNames[0], MRTools.GetVal(fieldNames[0], element));
-                // The first stored name is the match key; a null key value leaves it out of the
-                // filter, widening the match.
-                if (MRTools.GetVal(fields_mongomod[0], element) != null) //don't go to add if val of chosen PK = null
-                {
-                    filtersAndVals.Add(fields_mongomod[0], MRTools.GetVal(fields_mongomod[0], element));
-                }
-                // Starting at 1 keeps the key field from being added twice, which would make
-                // Dictionary.Add throw.
+                // The first stored name, with the first field's value, is the only match key; a null
+                // key matches the records without one.
+                filtersAndVals.Add(fields_mongomod[0], MRTools.GetVal(fieldNames[0], element));
+                // Starting at 1 keeps the key field, set above, from being set twice.
                 for (int i = 1; i < fieldNames.Count; i++)
                 {
                     object val = MRTools.GetVal(fieldNames[i], element);
                     Type valType = null;
                     if (val != null) valType = val.GetType();
 
-                    if (valType != null && !valType.IsClass) // filter added when field in element.filter not null and not Class (valuetype)
+                    if (valType != null) // set added when field in element not null
                     {
-                        filtersAndVals.Add(fields_mongomod[i], MRTools.GetVal(fieldNames[i], element));
                         updateDefinition = updateDefinition.Set(fields_mongomod[i], MRTools.GetVal(fieldNames[i], element));
                     }
                 }
@@ -345,10 +349,10 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     if (chk != null)
                         chkType = chk.GetType();
                     // Every non-null filter value becomes a term, including strings, unlike the
-                    // InSert and UpSert rules.
+                    // InSert(element) rule.
                     if (chkType != null && chk != null)
                     {
-                        filtersAndVals.Add(i < fields_mongomod.Count ? fields_mongomod[idx_Mongod] : fieldNames[i], chk);
+                        filtersAndVals.Add(i < fields_mongomod.Count && idx_Mongod != -1 ? fields_mongomod[idx_Mongod] : fieldNames[i], chk);
                     }
 
                     chk = MRTools.GetVal(fieldNames[i], element_upd);
