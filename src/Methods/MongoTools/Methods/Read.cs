@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UsefullStuff.Common.Methods.MongoTools.Constants;
-using MongoDBUpcasting = UsefullStuff.Common.Methods;
 
 
 namespace UsefullStuff.Common.Methods.MongoTools.Methods
@@ -41,11 +40,11 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 var collection = ExternalServicesU<T>.DB.Client.GetDatabase(DBName).GetCollection<T>(CollectionName);
                 Type t = element.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
-                List<string> flds = MongoDBUpcasting.MRTools.GetFields(element);
-                var wholefields = MongoDBUpcasting.MRTools.GetFields(element);
+                List<string> flds = MRTools.GetFields(element);
+                var wholefields = MRTools.GetFields(element);
                 foreach (string field in wholefields)
                 {
-                    var valNull = MongoDBUpcasting.MRTools.GetVal(field, element);
+                    var valNull = MRTools.GetVal(field, element);
 
                     // A field counts as unset when it is null or prints as "0", "false" (any case) or
                     // empty, so a real zero or false can never be searched for.
@@ -57,13 +56,13 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 foreach (string field in flds)
                 {
-                    filter.Add(field, MongoDBUpcasting.MRTools.GetVal(field, element));
+                    filter.Add(field, MRTools.GetVal(field, element));
                 }
 
                 // Counts the matches of the first filled-in field first. If no field is filled,
                 // FirstOrDefault yields null and building the document throws, so Check returns
                 // null.
-                var dd_filter = new BsonDocument(MongoDBUpcasting.MRTools.GetFields(element).Where(x => flds.Contains(x)).FirstOrDefault(), BsonValue.Create(MongoDBUpcasting.MRTools.GetVal(MongoDBUpcasting.MRTools.GetFields(element).Where(x => flds.Contains(x)).FirstOrDefault(), element)));
+                var dd_filter = new BsonDocument(MRTools.GetFields(element).Where(x => flds.Contains(x)).FirstOrDefault(), BsonValue.Create(MRTools.GetVal(MRTools.GetFields(element).Where(x => flds.Contains(x)).FirstOrDefault(), element)));
                 // The result always comes from the full filter with all filled fields.
                 if (collection.Find(dd_filter).CountDocuments() > 0)
                 {
@@ -116,8 +115,8 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 var collection = ExternalServicesU<T>.DB.Client.GetDatabase(DBName).GetCollection<T>(CollectionName);
                 Type t = element_filter.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
-                List<string> flds = MongoDBUpcasting.MRTools.GetFields(element_filter);
-                var flds_clone = MongoDBUpcasting.MRTools.GetFields_MongoMod(element_filter);
+                List<string> flds = MRTools.GetFields(element_filter);
+                var flds_clone = MRTools.GetFields_MongoMod(element_filter);
                 var opt = new FindOptions();
 
                 for (int i = 0; i < flds.Count; i++)
@@ -136,8 +135,8 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     {
                         idxof = -1;
                     }
-                    var valNull = MongoDBUpcasting.MRTools.GetVal(flds[i], element_filter);
-                    bool isNull_AndSubFilds = (valNull == null || MongoDBUpcasting.MRTools.GetFields(valNull) == null || MongoDBUpcasting.MRTools.GetFields(valNull).Count == 0);
+                    var valNull = MRTools.GetVal(flds[i], element_filter);
+                    bool isNull_AndSubFilds = (valNull == null || MRTools.GetFields(valNull) == null || MRTools.GetFields(valNull).Count == 0);
 
                     if (!isNull_AndSubFilds)
                         b = flds_clone.Select(x => x.ToLower()).ToList().IndexOf(flds[i].ToLower());

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UsefullStuff.Common.Methods.MongoTools.Constants;
-using MongoDBUpcasting = UsefullStuff.Common.Methods;
 
 
 namespace UsefullStuff.Common.Methods.MongoTools.Methods
@@ -26,8 +25,8 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 Type t = element_filter.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
-                List<string> flds = MongoDBUpcasting.MRTools.GetFields(element_filter);
-                var flds_clone = MongoDBUpcasting.MRTools.GetFields_MongoMod(element_filter);
+                List<string> flds = MRTools.GetFields(element_filter);
+                var flds_clone = MRTools.GetFields_MongoMod(element_filter);
 
                 var opt = new FindOptions();
                 // An _id field on T is dropped from the filter so a default id does not restrict
@@ -45,7 +44,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 for (int i = 0; i < flds.Count; i++)
                 {
                     int b = 0;
-                    var valNull = MongoDBUpcasting.MRTools.GetVal(flds[i], element_filter);
+                    var valNull = MRTools.GetVal(flds[i], element_filter);
                     bool isNull_AndSubFilds = (valNull != null);
 
                     if (isNull_AndSubFilds)
@@ -116,8 +115,8 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 Type t = element_to_save.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
-                List<string> flds = MongoDBUpcasting.MRTools.GetFields(element_to_save);
-                var flds_clone = MongoDBUpcasting.MRTools.GetFields_MongoMod(element_to_save);
+                List<string> flds = MRTools.GetFields(element_to_save);
+                var flds_clone = MRTools.GetFields_MongoMod(element_to_save);
 
 
     
@@ -135,7 +134,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 var tosave=new Dictionary<string, object>();
                 foreach (string fl in flds)
                 {
-                    var currVal = MongoDBUpcasting.MRTools.GetVal(fl, element_to_save);
+                    var currVal = MRTools.GetVal(fl, element_to_save);
                     // Collects non-null values to save; TryAdd keeps the first value if a field
                     // name repeats.
                     if (currVal != null)
