@@ -18,25 +18,24 @@ namespace UsefullStuff.Common.Methods
         private static Dictionary<string, Dictionary<string, int>> SrcFlds = new Dictionary<string, Dictionary<string, int>>();
         private static Dictionary<string, Dictionary<string, int>> DstFlds = new Dictionary<string, Dictionary<string, int>>();
         /// <summary>
-        /// The self-reference reads the field's own default (null), so this always takes the first
-        /// branch; properties are sorted by name so their positions line up with the sorted name
+        /// Properties are sorted by name so their positions line up with the sorted name
         /// lists below.
         /// </summary>
-        private static PropertyInfo[] piDst = piDst == null ? _Destination.GetType().GetProperties().OrderBy(x => x.Name).ToArray() : piDst;
-        private static PropertyInfo[] piSrc = piSrc == null ? _Source.GetType().GetProperties().OrderBy(x => x.Name).ToArray() : piSrc;
+        private static PropertyInfo[] piDst = _Destination.GetType().GetProperties().OrderBy(x => x.Name).ToArray();
+        private static PropertyInfo[] piSrc = _Source.GetType().GetProperties().OrderBy(x => x.Name).ToArray();
         /// <summary>
         /// Tag lists come from GetFields_MongoMod, so a property with a BsonElement attribute
         /// contributes its element name rather than its property name.
         /// </summary>
-        private static List<string> SourceFldsTags = SourceFldsTags == null ? MRTools.GetFields_MongoMod(_Source).OrderBy(x => x).Select(x => x.ToLower()).ToList() : SourceFldsTags;
-        private static List<string> DestFldsTags = DestFldsTags == null ? MRTools.GetFields_MongoMod(_Destination).OrderBy(x => x).Select(x => x.ToLower()).ToList() : DestFldsTags;
-        private static List<string> SourceFields = SourceFields == null ? MRTools.GetFields(_Source).OrderBy(x => x).ToList() : SourceFields;
-        private static List<string> DestinationFields = DestinationFields == null ? MRTools.GetFields(_Destination).OrderBy(x => x).ToList() : DestinationFields;
+        private static List<string> SourceFldsTags = MRTools.GetFields_MongoMod(_Source).OrderBy(x => x).Select(x => x.ToLower()).ToList();
+        private static List<string> DestFldsTags = MRTools.GetFields_MongoMod(_Destination).OrderBy(x => x).Select(x => x.ToLower()).ToList();
+        private static List<string> SourceFields = MRTools.GetFields(_Source).OrderBy(x => x).ToList();
+        private static List<string> DestinationFields = MRTools.GetFields(_Destination).OrderBy(x => x).ToList();
         /// <summary>
         /// Names present in both types, lower-cased; source names minus (source names not in
         /// destination) leaves the intersection, in source order.
         /// </summary>
-        private static List<string> CommonFields = CommonFields == null ? SourceFields.Select(x => x.ToLower()).Except(SourceFields.Select(x => x.ToLower()).Except(DestinationFields.Select(x => x.ToLower()))).ToList() : CommonFields;
+        private static List<string> CommonFields = SourceFields.Select(x => x.ToLower()).Except(SourceFields.Select(x => x.ToLower()).Except(DestinationFields.Select(x => x.ToLower()))).ToList();
         public static T_destination Convert(T_destination Destination, T_source Source)
         {
             foreach (var com_fld in CommonFields)
