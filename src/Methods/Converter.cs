@@ -67,19 +67,19 @@ namespace UsefullStuff.Common.Methods
                             if (val_s != null && val_d != null)
                             {
                                 var res = typeof(Converter<,>).MakeGenericType(objDest.PropertyType, objSrc.PropertyType).GetMethod("Convert").Invoke(null, new[] { val_d, val_s });
-                                MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), res, (object)Destination);
+                                MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), res, Destination);
                             }
                             else
-                                MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), (object)Destination);
+                                MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), Destination);
                         }
                         else
-                            MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), (object)Destination);
+                            MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), Destination);
                     }
                     catch (Exception ex)
                     {
                         // A failure writes the exception text into the destination member; SetVal
                         // reports its own failures as a returned string, which is ignored here.
-                        MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), ex.Message, (object)Destination);
+                        MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), ex.Message, Destination);
                     }
                 }
             }
@@ -102,17 +102,17 @@ namespace UsefullStuff.Common.Methods
                                 if (val_s != null && val_d != null)
                                 {
                                     var res = typeof(Converter<,>).MakeGenericType(objDest.PropertyType, objSrc.PropertyType).GetMethod("Convert").Invoke(null, new[] { val_d, val_s });
-                                    MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), res, (object)Destination);
+                                    MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), res, Destination);
                                 }
                                 else
-                                    MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), (object)Destination);
+                                    MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), Destination);
                             }
                             else
-                                MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), (object)Destination);
+                                MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), MRTools.GetVal(SrcFlds[CommonFields[i]].Keys.FirstOrDefault(), Source), Destination);
                         }
                         catch (Exception ex)
                         {
-                            MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), ex.Message, (object)Destination);
+                            MRTools.SetVal(DstFlds[CommonFields[i]].Keys.FirstOrDefault(), ex.Message, Destination);
                         }
                     }
                 }

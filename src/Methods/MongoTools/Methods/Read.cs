@@ -121,8 +121,6 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
                 for (int i = 0; i < flds.Count; i++)
                 {
-                    int b = 0;
-
                     int idxof = 0;
                     try
                     {
@@ -136,10 +134,6 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                         idxof = -1;
                     }
                     var valNull = MRTools.GetVal(flds[i], element_filter);
-                    bool isNull_AndSubFilds = (valNull == null || MRTools.GetFields(valNull) == null || MRTools.GetFields(valNull).Count == 0);
-
-                    if (!isNull_AndSubFilds)
-                        b = flds_clone.Select(x => x.ToLower()).ToList().IndexOf(flds[i].ToLower());
                     Type sub = null;
                     if (valNull != null)
                         sub = valNull.GetType();
@@ -166,7 +160,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     // Rewrites NumberLong(5) as a plain 5 in the rendered filter, so a long stored
                     // as a 32-bit int still matches, e.g. {"n": NumberLong(5)} becomes {"n": 5}.
                     var _render_repl_str = System.Text.RegularExpressions.Regex.Replace(_render.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");
-                    var _render_resultFilter = MongoDB.Bson.BsonDocument.Parse(_render_repl_str.ToString());
+                    var _render_resultFilter = MongoDB.Bson.BsonDocument.Parse(_render_repl_str);
 
 
                    

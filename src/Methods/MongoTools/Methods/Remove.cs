@@ -45,12 +45,12 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 {
                     int b = 0;
                     var valNull = MRTools.GetVal(flds[i], element_filter);
-                    bool isNull_AndSubFilds = (valNull != null);
+                    bool notNull = (valNull != null);
 
-                    if (isNull_AndSubFilds)
+                    if (notNull)
                         b = flds_clone.Select(x => x.ToLower().Replace("_","")).ToList().IndexOf(flds[i].ToLower().Replace("_", ""));
                     Type sub = null;
-                    if (isNull_AndSubFilds)
+                    if (notNull)
                     {
                         sub = valNull.GetType();
                     }
@@ -68,7 +68,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 // Same NumberLong rewrite as in AllFiltered, so the match check below sees plain
                 // numbers.
                 var _render_repl_str = System.Text.RegularExpressions.Regex.Replace(_render.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");
-                var _render_resultFilter = MongoDB.Bson.BsonDocument.Parse(_render_repl_str.ToString());
+                var _render_resultFilter = MongoDB.Bson.BsonDocument.Parse(_render_repl_str);
 
 
 

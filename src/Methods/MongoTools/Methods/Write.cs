@@ -307,7 +307,6 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 //get type from object
                 Type type = element_filter.GetType();
                 Dictionary<string, object> filtersAndVals = new Dictionary<string, object>();
-                Dictionary<string, object> uppdarAndVals = new Dictionary<string, object>();
                 List<string> fieldNames = MRTools.GetFields(element_filter);
                 List<string> fields_mongomod = MRTools.GetFields_MongoMod(element_filter);
                 FindOptions options = new FindOptions();
@@ -409,7 +408,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 // inserting.
                 if (filtersAndVals.Count > 0)
                 {
-                    ArrayFilterDefinition<T> arrFltr = (MongoDB.Driver.ArrayFilterDefinition<T>)new MongoDB.Bson.BsonDocument().AddRange(filtersAndVals);
+                    ArrayFilterDefinition<T> arrFltr = new MongoDB.Bson.BsonDocument().AddRange(filtersAndVals);
                     updDoc = arrFltr.Render(collection.DocumentSerializer, new BsonSerializerRegistry(), MongoDB.Driver.Linq.LinqProvider.V3);
                     string toSrch = Regex.Replace(updDoc.ToString(), @"NumberLong\((?<nmb>\d+)\)", "${nmb}");
                     var arr_srch = BsonDocument.Parse(toSrch);
