@@ -116,7 +116,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 Type t = element_filter.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
                 List<string> flds = MRTools.GetFields(element_filter);
-                var flds_clone = MRTools.GetFields_MongoMod(element_filter);
+                var fields_mongomod = MRTools.GetFields_MongoMod(element_filter);
                 var opt = new FindOptions();
 
                 for (int i = 0; i < flds.Count; i++)
@@ -127,7 +127,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                         // Matches field names without regard to case against the storage-side
                         // names, so a property maps to its stored name; -1 keeps the property
                         // name.
-                        idxof = flds_clone.Select(x => x.ToLower()).ToList().IndexOf(flds[i].ToLower());
+                        idxof = fields_mongomod.Select(x => x.ToLower()).ToList().IndexOf(flds[i].ToLower());
                     }
                     catch (Exception e)
                     {
@@ -140,7 +140,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     // Unlike Check, zero and false are kept here; only null values are left out.
                     if (sub != null && valNull != null)
                     {
-                        filter.Add(i < flds_clone.Count && idxof != -1 ? flds_clone[idxof] : flds[i], valNull);
+                        filter.Add(i < fields_mongomod.Count && idxof != -1 ? fields_mongomod[idxof] : flds[i], valNull);
                     }
 
 

@@ -26,7 +26,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 Type t = element_filter.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
                 List<string> flds = MRTools.GetFields(element_filter);
-                var flds_clone = MRTools.GetFields_MongoMod(element_filter);
+                var fields_mongomod = MRTools.GetFields_MongoMod(element_filter);
 
                 var opt = new FindOptions();
                 // An _id field on T is dropped from the filter so a default id does not restrict
@@ -48,7 +48,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     bool notNull = (valNull != null);
 
                     if (notNull)
-                        b = flds_clone.Select(x => x.ToLower().Replace("_","")).ToList().IndexOf(flds[i].ToLower().Replace("_", ""));
+                        b = fields_mongomod.Select(x => x.ToLower().Replace("_","")).ToList().IndexOf(flds[i].ToLower().Replace("_", ""));
                     Type sub = null;
                     if (notNull)
                     {
@@ -56,7 +56,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     }
                     if (sub != null && valNull != null)
                     {
-                        filter.Add(i >= flds_clone.Count || b == -1 ? flds[i] : flds_clone[b], valNull);
+                        filter.Add(i >= fields_mongomod.Count || b == -1 ? flds[i] : fields_mongomod[b], valNull);
                     }
                 };
 
@@ -72,13 +72,13 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
 
 
 
-                var Tosaved = collection.Find(_render_resultFilter, opt).Project(new ProjectionDefinitionBuilder<T>().Exclude("_id")).ToList();
+                var found = collection.Find(_render_resultFilter, opt).Project(new ProjectionDefinitionBuilder<T>().Exclude("_id")).ToList();
                 
                 var result = new Exception();
 
                 // Deletes only after the rewritten filter finds at least one record; note
                 // DeleteMany receives the rendered filter before the rewrite.
-                if (Tosaved.Count > 0)
+                if (found.Count > 0)
                 {
                     var del_res=collection.DeleteMany(_render);
                     result=new Exception($"DeletedCount = {del_res.DeletedCount}");
@@ -116,7 +116,7 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                 Type t = element_to_save.GetType();
                 Dictionary<string, object> filter = new Dictionary<string, object>();
                 List<string> flds = MRTools.GetFields(element_to_save);
-                var flds_clone = MRTools.GetFields_MongoMod(element_to_save);
+                var fields_mongomod = MRTools.GetFields_MongoMod(element_to_save);
 
 
     
@@ -149,9 +149,9 @@ namespace UsefullStuff.Common.Methods.MongoTools.Methods
                     int differs = 0;
                     foreach (string fn in FieldsNames)
                     {
-                        int idx = flds_clone.Select(x => x.ToLower()).ToList().IndexOf(fn.ToLower());
+                        int idx = fields_mongomod.Select(x => x.ToLower()).ToList().IndexOf(fn.ToLower());
                         BsonValue bv = null;
-                        stored.TryGetValue(idx != -1 ? flds_clone[idx] : fn, out bv);
+                        stored.TryGetValue(idx != -1 ? fields_mongomod[idx] : fn, out bv);
                         bool storedNull = bv == null || bv.IsBsonNull;
                         object sv = null;
                         if (!tosave.TryGetValue(fn, out sv))
